@@ -228,7 +228,7 @@ public sealed class LocalEndpointIpc : IAsyncDisposable
             targetId, direction, remotePath, localPath,
             JsonField.Bool(request, "overwrite", false),
             (int)(JsonField.Integer(request, "timeout_ms") ?? 300_000),
-            onProgress: (bytes, total) =>
+            progress: (bytes, total) =>
             {
                 var now = Environment.TickCount64;
                 // A callback where bytes equals total always passes the throttle, so 100% is never
@@ -277,7 +277,7 @@ public sealed class LocalEndpointIpc : IAsyncDisposable
             JsonField.Bool(request, "checksum", false),
             JsonField.Bool(request, "dry_run", false),
             (int)(JsonField.Integer(request, "timeout_ms") ?? 300_000),
-            onProgress: p => write(new JsonObject
+            progress: p => write(new JsonObject
             {
                 ["type"] = "sync_progress",
                 ["phase"] = p.Phase, ["files_total"] = p.FilesTotal, ["files_done"] = p.FilesDone,

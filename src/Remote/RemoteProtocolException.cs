@@ -25,3 +25,5 @@ public sealed class RemoteProtocolException : Exception
     public static RemoteProtocolException Disconnected() =>
         new(RemoteProtocolErrorKind.Disconnected, "Relay connection is not available");
 }
+
+public enum RemoteProtocolErrorKind { InvalidControlFrame, InvalidRequest, InvalidDataStream, Disconnected }

@@ -223,7 +223,7 @@ public sealed class RemoteSyncService
     private async Task HandleStartAsync(JsonObject message, Guid id, PendingTargetRequests.Request request)
     {
         string? root = null;
-        PathStyle style = PathStyle.Posix;
+        SafePath.PathStyle style = SafePath.PathStyle.Posix;
         TargetSession? session = null;
         bool started = false;
         var wantsDelete = false;
@@ -1027,7 +1027,7 @@ public sealed class RemoteSyncService
     {
         public required Guid Id { get; init; }
         public required string Root { get; init; }
-        public required PathStyle Style { get; init; }
+        public required SafePath.PathStyle Style { get; init; }
         public bool AllowDelete { get; init; }
         public int EntriesScanned { get; set; }
         public int FilesDeleted { get; set; }

@@ -1,6 +1,5 @@
 using System.Text.Json.Nodes;
 using System.Security.Cryptography;
-using RelayTerm.App;
 
 namespace RelayTerm.Remote;
 

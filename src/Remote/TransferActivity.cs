@@ -1,7 +1,7 @@
 namespace RelayTerm.Remote;
 
 /// <summary>The phase a remote transfer is in, for status display. Data, not behaviour.</summary>
-public enum TransferPhase { Running, Done, Error, Cancelled }
+public enum TransferPhase { Running, Done, Error, Cancelled, Started, Progress, Ended, Refused }
 
 /// <summary>Which side initiated the transfer, for the inbox labels.</summary>
 public enum TransferOrigin
@@ -10,6 +10,8 @@ public enum TransferOrigin
     Local,
     /// <summary>A transfer a plugin started through the sidecar.</summary>
     Plugin,
+    /// <summary>A transfer a peer started on this device.</summary>
+    Remote,
 }
 
 /// <summary>
