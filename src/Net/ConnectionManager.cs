@@ -12,9 +12,10 @@ namespace RelayTerm.Net;
 /// <summary>
 /// The control connection to the relay (../shared/relay-protocol.md): pairing, terminals, folders,
 /// controllers, latency and recovery. Events are raised off the UI thread, in the order their
-/// frames arrived; none is raised after DisposeAsync.
+/// frames arrived; none is raised after DisposeAsync. It is also the transport of this client's
+/// endpoint services: their frames go to their Handle, their data streams over data connections.
 /// </summary>
-public sealed class ConnectionManager : IAsyncDisposable
+public sealed class ConnectionManager : IAsyncDisposable, IRemoteTransport
 {
     public enum State { Disconnected, Connecting, Paired }
 
@@ -71,6 +72,13 @@ public sealed class ConnectionManager : IAsyncDisposable
     public EndpointConsent Consent { get; } = new();
     public TransferMonitor Transfers { get; } = new();
 
+    /// <summary>The endpoint services, null while not paired.</summary>
+    public RemoteFileService? Files => IsConnected ? _files : null;
+    public RemoteSyncService? Sync => IsConnected ? _sync : null;
+    public RemoteExecService? Exec => IsConnected ? _exec : null;
+
+    public bool IsConnected => CurrentState == State.Paired;
+
     public event Action<int, int>? RecoveryScheduled;
     public event Action<PairedInfo>? Paired;
     public event Action<string>? PairFailed;
@@ -96,6 +104,19 @@ public sealed class ConnectionManager : IAsyncDisposable
     private Task? _sessionTask;
     private Link? _link;
     private long _generation;
+    private string _host = "";
+    private int _port;
+    private readonly RemoteFileService _files;
+    private readonly RemoteSyncService _sync;
+    private readonly RemoteExecService _exec;
+
+    public ConnectionManager()
+    {
+        _files = new RemoteFileService(this, Consent);
+        _sync = new RemoteSyncService(this, _files, Consent);
+        _exec = new RemoteExecService(this, Consent);
+        Transfers.Attach(_files, _sync);
+    }
 
     /// <summary>Ends any earlier connection, then connects and pairs in the background; the
     /// outcome arrives as Paired, PairFailed or ControllerListReceived.</summary>
@@ -106,6 +127,7 @@ public sealed class ConnectionManager : IAsyncDisposable
         lock (_gate)
         {
             _session = session;
+            (_host, _port) = (host, port);
             CurrentState = State.Connecting;
             _sessionTask = Task.Run(() => RunSessionAsync(host, port, code, nickname, session.Token));
         }
@@ -174,6 +196,9 @@ public sealed class ConnectionManager : IAsyncDisposable
                 reason = link.CloseReason ?? "connection_lost";
             }
             catch (Exception ex) { reason = ex.Message; }
+            _files.ConnectionLost();
+            _sync.ConnectionLost();
+            _exec.ConnectionLost();
             if (ct.IsCancellationRequested) break;
             CurrentState = State.Disconnected;
             EventGeneration = Generation;
@@ -249,6 +274,70 @@ public sealed class ConnectionManager : IAsyncDisposable
 
     // ---------------- sending ----------------
 
+    public void SendControl(JsonObject message)
+    {
+        if (_link is { } link) Enqueue(link, ControlJson.Encode(message));
+    }
+
+    public async Task<IRemoteDataStream> OpenDataStreamAsync(RtdsHeader header, CancellationToken ct)
+    {
+        var tcp = new TcpClient { NoDelay = true };
+        try { await tcp.ConnectAsync(_host, _port, ct).ConfigureAwait(false); }
+        catch
+        {
+            tcp.Dispose();
+            throw;
+        }
+        return new DataStream(header, tcp);
+    }
+
+    /// <summary>Claims a data connection that the relay holds for this endpoint and hands it to
+    /// the file service.</summary>
+    private async Task ClaimDataStreamAsync(string requestId, CancellationToken ct)
+    {
+        var tcp = new TcpClient { NoDelay = true };
+        try
+        {
+            await tcp.ConnectAsync(_host, _port, ct).ConfigureAwait(false);
+            var stream = tcp.GetStream();
+            await stream.WriteAsync(ControlJson.Encode(new JsonObject { ["type"] = "data_claim", ["request_id"] = requestId }), ct).ConfigureAwait(false);
+            var header = new byte[RtdsHeader.ByteCount];
+            await stream.ReadExactlyAsync(header, ct).ConfigureAwait(false);
+            await _files.AcceptInboundStreamAsync(new DataStream(RtdsHeader.Decode(header), tcp), ct).ConfigureAwait(false);
+        }
+        catch (Exception) { tcp.Dispose(); }
+    }
+
+    /// <summary>One RTDS over its own TCP connection: the end of the payload is a half-close,
+    /// an abort a reset.</summary>
+    private sealed class DataStream(RtdsHeader header, TcpClient tcp) : IRemoteDataStream
+    {
+        private readonly NetworkStream _stream = tcp.GetStream();
+        public RtdsHeader Header => header;
+        public Task SendHeaderAsync(CancellationToken ct) => _stream.WriteAsync(header.Encode(), ct).AsTask();
+        public Task WriteAsync(ReadOnlyMemory<byte> data, CancellationToken ct) => _stream.WriteAsync(data, ct).AsTask();
+        public Task<int> ReadAsync(Memory<byte> buffer, CancellationToken ct) => _stream.ReadAsync(buffer, ct).AsTask();
+
+        public Task CompleteWritesAsync(CancellationToken ct)
+        {
+            tcp.Client.Shutdown(SocketShutdown.Send);
+            return Task.CompletedTask;
+        }
+
+        public void Abort(long errorCode)
+        {
+            try { tcp.Client.LingerState = new LingerOption(true, 0); }
+            catch (Exception) { }
+            tcp.Dispose();
+        }
+
+        public ValueTask DisposeAsync()
+        {
+            tcp.Dispose();
+            return ValueTask.CompletedTask;
+        }
+    }
+
     private static byte[] Encode(RelayMessage message) =>
         ControlJson.Encode(JsonSerializer.SerializeToNode(message, WireOptions)!.AsObject());
 
@@ -317,7 +406,9 @@ public sealed class ConnectionManager : IAsyncDisposable
         RelayMessage m;
         try
         {
-            m = ControlJson.Decode(bytes).Deserialize<RelayMessage>()!;
+            var frame = ControlJson.Decode(bytes);
+            if (_files.Handle(frame) || _sync.Handle(frame) || _exec.Handle(frame)) return;
+            m = frame.Deserialize<RelayMessage>()!;
         }
         catch (Exception ex) when (ex is RemoteProtocolException or JsonException)
         {
@@ -396,6 +487,9 @@ public sealed class ConnectionManager : IAsyncDisposable
                 break;
             case "e2e_pong":
                 if (_rtt.ReceiveAgent(m)) RTTUpdated?.Invoke(_rtt.Snapshot());
+                break;
+            case "data_stream" when m.RequestId is { } requestId:
+                _ = Task.Run(() => ClaimDataStreamAsync(requestId, ct));
                 break;
         }
     }

@@ -227,7 +227,7 @@ public class RemoteExecTargetTests
 
 public class LocalEndpointIpcTests
 {
-    private static async Task<List<JsonObject>> Ask(string pipe, string request)
+    internal static async Task<List<JsonObject>> Ask(string pipe, string request)
     {
         using var client = new NamedPipeClientStream(".", pipe, PipeDirection.InOut, PipeOptions.Asynchronous);
         await client.ConnectAsync(5000);
