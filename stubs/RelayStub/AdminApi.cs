@@ -77,7 +77,7 @@ sealed class AdminApi : IDisposable
                 {
                     ["machine_id"] = _relay.MachineId, ["code"] = _options.Code, ["owner"] = _options.User,
                     ["protocol_version"] = "2.3.0", ["app_version"] = "relay-stub", ["home_dir"] = _options.HomeDir,
-                    ["os"] = "linux", ["cpu"] = Relay.Cpu(), ["mem"] = Relay.Mem(), ["controller_count"] = controllers.Count,
+                    ["os"] = Relay.Os, ["cpu"] = Relay.Cpu(), ["mem"] = Relay.Mem(), ["controller_count"] = controllers.Count,
                     ["controllers"] = new JsonArray(controllers.Select(n => (JsonNode?)n).ToArray()),
                     ["payload"] = JsonSerializer.Serialize(new { name = _options.Name }), ["connect_time"] = _relay.ConnectTime,
                 }));

@@ -69,6 +69,7 @@ public sealed class Relay : IAsyncDisposable
     public int Port { get; private set; }
     public int AdminPort => _admin?.Port ?? 0;
     public string MachineId { get; } = "stub-" + Environment.MachineName.ToLowerInvariant();
+    public static string Os => OperatingSystem.IsWindows() ? "windows" : "linux";
     public bool AgentOnline { get; private set; } = true;
     public string ConnectTime { get; } = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
 
@@ -91,7 +92,7 @@ public sealed class Relay : IAsyncDisposable
     {
         AgentOnline = online;
         Broadcast(online
-            ? new JsonObject { ["type"] = "agent.online", ["machine_id"] = MachineId, ["home_dir"] = _options.HomeDir, ["os"] = "linux" }
+            ? new JsonObject { ["type"] = "agent.online", ["machine_id"] = MachineId, ["home_dir"] = _options.HomeDir, ["os"] = Os }
             : new JsonObject { ["type"] = "agent.offline", ["reason"] = "stream_closed" });
     }
 
@@ -179,7 +180,7 @@ public sealed class Relay : IAsyncDisposable
         c.Send(new JsonObject
         {
             ["type"] = "paired", ["controller_id"] = c.Id, ["machine_id"] = MachineId, ["code"] = _options.Code,
-            ["home_dir"] = _options.HomeDir, ["os"] = "linux", ["agent_alive"] = AgentOnline,
+            ["home_dir"] = _options.HomeDir, ["os"] = Os, ["agent_alive"] = AgentOnline,
         });
         Broadcast(new JsonObject { ["type"] = "controller.joined", ["controller_id"] = c.Id, ["nickname"] = c.Nickname }, except: c);
     }
@@ -271,8 +272,8 @@ public sealed class Relay : IAsyncDisposable
                 try { other.Process.Kill(entireProcessTree: true); } catch (Exception) { }
             }
         }
-        var shell = File.Exists("/usr/bin/script")
-            ? new ProcessStartInfo("/usr/bin/script", ["-qfec", "/bin/bash -i", "/dev/null"])
+        var shell = OperatingSystem.IsWindows() ? new ProcessStartInfo("cmd.exe")
+            : File.Exists("/usr/bin/script") ? new ProcessStartInfo("/usr/bin/script", ["-qfec", "/bin/bash -i", "/dev/null"])
             : new ProcessStartInfo("/bin/sh", ["-i"]);
         shell.WorkingDirectory = cwd;
         shell.RedirectStandardInput = shell.RedirectStandardOutput = true;
