@@ -196,11 +196,11 @@ public sealed class ConnectionManager : IAsyncDisposable, IRemoteTransport
                 reason = link.CloseReason ?? "connection_lost";
             }
             catch (Exception ex) { reason = ex.Message; }
+            CurrentState = State.Disconnected;
             _files.ConnectionLost();
             _sync.ConnectionLost();
             _exec.ConnectionLost();
             if (ct.IsCancellationRequested) break;
-            CurrentState = State.Disconnected;
             EventGeneration = Generation;
             EventBytes = 0;
             if (link is { Kicked: true } or { Refused: true }) break;

@@ -198,7 +198,8 @@ public sealed class Relay : IAsyncDisposable
                 _controllers.Remove(victim);
             }
             victim.Send(new JsonObject { ["type"] = "kicked", ["reason"] = "takeover", ["by"] = c.Nickname });
-            victim.Stream.Dispose();
+            // A half-close, so the kicked frame is read before the end of the stream.
+            try { victim.Socket.Shutdown(SocketShutdown.Send); } catch (Exception) { }
             Broadcast(new JsonObject { ["type"] = "controller.left", ["controller_id"] = victim.Id, ["nickname"] = victim.Nickname });
             Admit(c);
             return;
