@@ -11,10 +11,12 @@ public abstract class Bindable : INotifyPropertyChanged
     protected void Raise([CallerMemberName] string? name = null) =>
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 
-    protected void Set<T>(ref T field, T value, [CallerMemberName] string? name = null)
+    /// <summary>True when the value changed.</summary>
+    protected bool Set<T>(ref T field, T value, [CallerMemberName] string? name = null)
     {
-        if (EqualityComparer<T>.Default.Equals(field, value)) return;
+        if (EqualityComparer<T>.Default.Equals(field, value)) return false;
         field = value;
         Raise(name);
+        return true;
     }
 }

@@ -9,8 +9,8 @@ public enum HostStatus { Offline, Connecting, Online }
 /// properties raise PropertyChanged.</summary>
 public sealed class HostInfo : Bindable
 {
-    [JsonPropertyName("machine_id")] public string MachineId { get; set { Set(ref field, value); Raise(nameof(DisplayName)); } } = "";
-    [JsonPropertyName("code")] public string Code { get; set { Set(ref field, value); Raise(nameof(DisplayName)); } } = "";
+    [JsonPropertyName("machine_id")] public string MachineId { get; set { if (Set(ref field, value)) Raise(nameof(DisplayName)); } } = "";
+    [JsonPropertyName("code")] public string Code { get; set { if (Set(ref field, value)) Raise(nameof(DisplayName)); } } = "";
     [JsonPropertyName("owner")] public string Owner { get; set; } = "";
     [JsonPropertyName("protocol_version")] public string ProtocolVersion { get; set; } = "";
     [JsonPropertyName("app_version")] public string AppVersion { get; set; } = "";
@@ -21,7 +21,7 @@ public sealed class HostInfo : Bindable
     [JsonPropertyName("controller_count")] public int ControllerCount { get; set => Set(ref field, value); }
     [JsonPropertyName("controllers")] public List<string> Controllers { get; set; } = [];
     /// <summary>A JSON text whose "name" labels the host.</summary>
-    [JsonPropertyName("payload")] public string? Payload { get; set { Set(ref field, value); Raise(nameof(DisplayName)); } }
+    [JsonPropertyName("payload")] public string? Payload { get; set { if (Set(ref field, value)) Raise(nameof(DisplayName)); } }
     [JsonPropertyName("connect_time")] public string ConnectTime { get; set; } = "";
 
     [JsonIgnore] public string DisplayName => AgentDisplayName.FromPayload(Payload) ?? (Code.Length > 0 ? Code : MachineId);
