@@ -1669,8 +1669,9 @@ public partial class MainWindow : Window
             _openPanel.PairFailed(msg);
             return;
         }
-        // Pairing failed without the dialog — reopen it with the failure shown inline.
-        ShowConnectPanel(ConnectPanelMode.NewHost, failMessage: msg);
+        // Pairing failed without the dialog — reopen it with the failure shown inline. It is
+        // shown after this drain returns, so the panel's own pairing events still reach it.
+        Dispatcher.BeginInvoke(() => ShowConnectPanel(ConnectPanelMode.NewHost, failMessage: msg));
     }
 
     private void OnDisconnected(string msg)

@@ -212,8 +212,9 @@ public sealed class RemoteFileService
                     break;
                 case "file_complete":
                     // The peer finished reading an RTDS we were still writing:
-                    // drop our send stream reference.
+                    // drop our send stream reference and end the served pull.
                     lock (_gate) _sending.Remove(id);
+                    EmitEnd(id, "file_complete");
                     break;
             }
         }

@@ -78,7 +78,8 @@ public sealed class EndpointTests : IAsyncLifetime
 
         Assert.Equal([("pull", "done"), ("push", "done")], _alice.Transfers.Rows().Select(r => (r.Direction, r.State)));
         Assert.All(_bob.Transfers.Rows(), r => Assert.Equal(TransferOrigin.Remote, r.Origin));
-        Assert.Equal(2, _bob.Transfers.Rows().Count);
+        Assert.True(SpinWait.SpinUntil(() => _bob.Transfers.ActiveCount == 0, TimeSpan.FromSeconds(10)));
+        Assert.Equal([("pull", "done"), ("push", "done")], _bob.Transfers.Rows().Select(r => (r.Direction, r.State)));
     }
 
     [Fact]
