@@ -3,6 +3,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -91,8 +92,9 @@ sealed class AdminApi : IDisposable
     private static void Write(HttpListenerResponse response, int status, JsonNode body)
     {
         response.StatusCode = status;
-        response.ContentType = "application/json";
-        var bytes = Encoding.UTF8.GetBytes(body.ToJsonString());
+        response.ContentType = "application/json; charset=utf-8";
+        // Written as UTF-8 text, so error messages read as they are.
+        var bytes = Encoding.UTF8.GetBytes(body.ToJsonString(new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
         response.OutputStream.Write(bytes);
     }
 

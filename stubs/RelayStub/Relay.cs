@@ -219,7 +219,8 @@ public sealed class Relay : IAsyncDisposable
         switch (type)
         {
             case "pty.list": c.Send(PtyList()); break;
-            case "pty.create": CreatePty(c, ptyId, Str(m, "cwd")); break;
+            case "pty.create": CreatePty(c, ptyId, Str(m, "cwd"), Int(m, "cols"), Int(m, "rows")); break;
+            case "pty.resize": Resize(ptyId, Int(m, "cols"), Int(m, "rows")); break;
             case "pty.exec": Write(ptyId, Encoding.UTF8.GetBytes(Str(m, "command") + "\n")); break;
             case "pty.input": Write(ptyId, Convert.FromBase64String(Str(m, "data"))); break;
             case "pty.close": Kill(ptyId); break;
@@ -251,7 +252,7 @@ public sealed class Relay : IAsyncDisposable
 
     private static bool SameOwner(Pty p, Controller c) => p.ClientId.Length > 0 ? p.ClientId == c.ClientId : p.ControllerId == c.Id;
 
-    private void CreatePty(Controller c, int id, string cwdPath)
+    private void CreatePty(Controller c, int id, string cwdPath, int cols, int rows)
     {
         var cwd = Resolve(cwdPath);
         if (!Directory.Exists(cwd))
@@ -274,7 +275,7 @@ public sealed class Relay : IAsyncDisposable
             }
         }
         var shell = OperatingSystem.IsWindows() ? new ProcessStartInfo("cmd.exe")
-            : File.Exists("/usr/bin/script") ? new ProcessStartInfo("/usr/bin/script", ["-qfec", "/bin/bash -i", "/dev/null"])
+            : File.Exists("/usr/bin/script") ? new ProcessStartInfo("/usr/bin/script", ["-qfec", $"stty rows {rows} cols {cols}; exec /bin/bash -i", "/dev/null"])
             : new ProcessStartInfo("/bin/sh", ["-i"]);
         shell.WorkingDirectory = cwd;
         shell.RedirectStandardInput = shell.RedirectStandardOutput = true;
@@ -312,6 +313,23 @@ public sealed class Relay : IAsyncDisposable
         Pty? pty;
         lock (_gate) _ptys.TryGetValue(id, out pty);
         try { pty?.Process.StandardInput.BaseStream.Write(data); pty?.Process.StandardInput.BaseStream.Flush(); }
+        catch (Exception) { }
+    }
+
+    /// <summary>Under script, the shell's terminal is the one its child holds as stdin; setting
+    /// its size also signals the resize to the program in front. A plain shell has no size.</summary>
+    private void Resize(int id, int cols, int rows)
+    {
+        Pty? pty;
+        lock (_gate) _ptys.TryGetValue(id, out pty);
+        if (pty?.Process.StartInfo.FileName != "/usr/bin/script") return;
+        try
+        {
+            var pid = pty.Process.Id;
+            var child = File.ReadAllText($"/proc/{pid}/task/{pid}/children").Split(' ', StringSplitOptions.RemoveEmptyEntries)[0];
+            var tty = new FileInfo($"/proc/{child}/fd/0").LinkTarget!;
+            Process.Start("stty", ["-F", tty, "rows", rows.ToString(), "cols", cols.ToString()]).WaitForExit();
+        }
         catch (Exception) { }
     }
 
@@ -489,6 +507,9 @@ public sealed class Relay : IAsyncDisposable
 
     private static string Str(JsonObject o, string key) =>
         o[key] is JsonValue v && v.TryGetValue<string>(out var s) ? s : "";
+
+    private static int Int(JsonObject o, string key) =>
+        o[key] is JsonValue v && v.TryGetValue<int>(out var n) ? n : 0;
 
     private List<Controller> Paired() { lock (_gate) return _controllers.Where(c => c.Paired).ToList(); }
 

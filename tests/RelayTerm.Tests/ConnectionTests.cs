@@ -87,6 +87,11 @@ public sealed class ConnectionTests : IAsyncLifetime
 
         await conn.ExecCommandAsync(1, "echo sum-$((40+2)) && pwd");
         events.Wait("PtyOutput", a => ((string)a[1]!).Contains("sum-42"));
+        await conn.ExecCommandAsync(1, "stty size");
+        events.Wait("PtyOutput", a => ((string)a[1]!).Contains("24 80"));
+        await conn.SendResizeAsync(1, 132, 40);
+        await conn.ExecCommandAsync(1, "stty size");
+        events.Wait("PtyOutput", a => ((string)a[1]!).Contains("40 132"));
         await conn.SendInputAsync(1, "exit 3\n");
         Assert.Equal([1, 3], events.Wait("PtyExited"));
         events.Wait("PtyListReceived", a => ((List<PtyInfo>)a[0]!).Count == 0);
@@ -173,7 +178,7 @@ public sealed class ConnectionTests : IAsyncLifetime
     public async Task TheAdminApiLogsInAndListsTheAgentByItsChosenName()
     {
         using var admin = new AdminApiClient();
-        Assert.False((await admin.LoginAsync("127.0.0.1", _relay.AdminPort, "admin", "wrong")).Success);
+        Assert.Equal((false, "HTTP 401: {\"error\":\"用户名或密码错误\"}"), await admin.LoginAsync("127.0.0.1", _relay.AdminPort, "admin", "wrong"));
         Assert.Equal((true, ""), await admin.LoginAsync("127.0.0.1", _relay.AdminPort, "admin", "admin"));
         await Paired("alice");
         var host = Assert.Single(await admin.FetchAgentsAsync());
