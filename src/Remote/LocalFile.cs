@@ -132,7 +132,7 @@ public sealed class OpenSource : IDisposable
 public static class LocalFile
 {
     public static int ModeFor(FileSystemInfo info) =>
-        (info.Attributes & FileAttributes.ReadOnly) != 0 ? 0x1A4 : 0x1B6;
+        (info.Attributes & FileAttributes.ReadOnly) != 0 ? 0x124 : 0x1A4;
 
     /// <summary>A temporary sibling name for a target's file name.</summary>
     public static string TemporaryNameFor(string targetName) => $".{targetName}.relaycp-{Guid.NewGuid().ToString("N")[..16]}";

@@ -459,7 +459,14 @@ public sealed class RemoteFileService
                     // may already have set a different terminal.
                     return await transfer.Completion.Task.ConfigureAwait(false);
                 }
-                transfer.Source = source;
+                bool pending;
+                lock (_gate) { pending = _local.ContainsKey(id); if (pending) transfer.Source = source; }
+                if (!pending)
+                {
+                    // The timeout ended the transfer while the source was being hashed.
+                    source.Dispose();
+                    return await transfer.Completion.Task.ConfigureAwait(false);
+                }
                 transfer.Size = source.Size;
                 transfer.Sha = source.Sha256;
                 // Reports 0 of the total before the offer, so the caller sees the size early.
@@ -702,6 +709,7 @@ public sealed class RemoteFileService
         }
         FileReceiver? existing;
         CancellationTokenSource ttl;
+        CancellationToken expiry;
         lock (_gate)
         {
             // A reconnect may replay the RTDS while its original reader is
@@ -730,13 +738,15 @@ public sealed class RemoteFileService
             // EarlyStreamTtlMs is 5000 ms. The token source is created even when a receiver
             // exists, and is then disposed just below.
             ttl = new CancellationTokenSource(EarlyStreamTtlMs);
+            // Taken under the lock: a claim right after it may dispose the source.
+            expiry = ttl.Token;
             if (existing is null) _early[id] = new EarlyStream { Stream = stream, Ttl = ttl };
         }
         if (existing is not null) { ttl.Dispose(); await ConsumeAsync(stream, existing, ct).ConfigureAwait(false); return; }
 
         // Expiry removes the stream only if nothing claimed it first. AttachEarlyAsync and Cancel
         // both remove the _early entry under _gate, so only one side handles the stream.
-        ttl.Token.Register(() =>
+        expiry.Register(() =>
         {
             EarlyStream? claimed;
             lock (_gate)
@@ -785,6 +795,7 @@ public sealed class RemoteFileService
         // refused before any byte is written.
         if (stream.Header.Length != receiver.ExpectedSize || stream.Header.Direction != direction)
         {
+            lock (_gate) _claimedStreams.Remove(id);
             stream.Abort((long)RtdsErrorCode.InvalidRequest);
             await stream.DisposeAsync().ConfigureAwait(false);
             FailReceiver(id, "size_mismatch",

@@ -44,7 +44,7 @@ public static class JsonField
         // A double is accepted only when it has no fraction and lies within range, so 1.0 gives 1
         // but 1.5, NaN and infinity give null.
         if (v.TryGetValue<double>(out var d) && double.IsFinite(d) && Math.Round(d) == d &&
-            d >= long.MinValue && d <= long.MaxValue) return (long)d;
+            d >= long.MinValue && d < 9223372036854775808d) return (long)d;
         return null;
     }
     /// <summary>Unsigned wire integer, same dual policy as <see cref="Integer"/>. Negative values,
@@ -58,7 +58,7 @@ public static class JsonField
         if (v.TryGetValue<long>(out var i)) return i >= 0 ? (ulong)i : null;
         if (v.TryGetValue<int>(out var i4)) return i4 >= 0 ? (ulong)i4 : null;
         if (v.TryGetValue<double>(out var d) && double.IsFinite(d) && Math.Round(d) == d &&
-            d >= 0 && d <= ulong.MaxValue) return (ulong)d;
+            d >= 0 && d < 18446744073709551616d) return (ulong)d;
         return null;
     }
     public static JsonObject? Object(JsonObject o, string key) =>
@@ -310,7 +310,9 @@ public static class EndpointPolicy
                     ? JsonSerializer.Deserialize<Stored>(File.ReadAllText(path)) ?? new Stored()
                     : new Stored();
             } catch {
-                _stored = new Stored();
+                // A file that is locked or malformed is not cached as defaults: the next access
+                // reads it again, and no save writes the defaults over it.
+                return new Stored();
             }
             return _stored;
         }
@@ -354,7 +356,7 @@ public static class EndpointPolicy
     private static void Save() {
         lock (Gate) {
             // The result is discarded: the setters that use this keep the in-memory change even
-            // when the write fails.
+            // when the write fails. While the file can't be read, nothing is cached to write.
             if (_stored is not null) Persist(_stored, out _);
         }
     }
@@ -372,6 +374,7 @@ public static class EndpointPolicy
                 return false;
             }
             if (string.IsNullOrWhiteSpace(source)) { error = "来源 ID 为空。"; return false; }
+            if (!ReferenceEquals(Load(), _stored)) { error = "策略文件无法读取。"; return false; }
             // Mutate a copy: in-memory state must not end up with the value until persist
             // succeeds. Refresh the cache separately after a durable write.
             var snapshot = JsonSerializer.Deserialize<Stored>(JsonSerializer.Serialize(Load()))!;
@@ -424,6 +427,7 @@ public static class EndpointPolicy
         get { lock (Gate) return new HashSet<string>((IEnumerable<string>?)_runtimeTrustedSources ?? Load().TrustedSources, StringComparer.Ordinal); }
         set {
             lock (Gate) {
+                if (!ReferenceEquals(Load(), _stored)) throw new IOException("策略文件无法读取。");
                 // Copy-mutate-persist: in-memory reads must not see the new set until it is
                 // actually on disk.
                 var snapshot = JsonSerializer.Deserialize<Stored>(JsonSerializer.Serialize(Load()))!;
@@ -484,10 +488,11 @@ public static class EndpointPolicy
     public const string EnvMaxFileSize = "RELAYTERM_MAX_FILE_SIZE";
 
     /// <summary>Process-env runtime overrides: these win for the corresponding field when set and
-    /// are never persisted.</summary>
+    /// are never persisted. A value that is blank or holds only separators counts as unset.</summary>
     internal static IEnumerable<string>? Env(string name) =>
-        Environment.GetEnvironmentVariable(name) is { } raw && !string.IsNullOrWhiteSpace(raw)
-            ? raw.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+        Environment.GetEnvironmentVariable(name) is { } raw &&
+        raw.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries) is { Length: > 0 } parts
+            ? parts
             : null;
 
     public static void ApplyEnvironmentOverrides() {
@@ -503,10 +508,9 @@ public static class EndpointPolicy
         // 0, is later clamped by MaxFileSize.
         if (!string.IsNullOrWhiteSpace(max) && ulong.TryParse(max.Trim(), out var parsedMax))
             maxOverride = parsedMax;
-        var trusted = Environment.GetEnvironmentVariable(EnvTrustedSources);
         UseRuntimeOverrides(
             allowedRoots: Env(EnvAllowedRoots),
-            trustedSources: trusted?.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
+            trustedSources: Env(EnvTrustedSources),
             allowExec: Flag(EnvAllowExec), allowSyncDelete: Flag(EnvAllowSyncDelete),
             maxFileSize: maxOverride);
     }

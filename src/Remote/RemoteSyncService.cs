@@ -761,15 +761,19 @@ public sealed class RemoteSyncService
                         localPath,
                         true, timeoutMs, null, linked.Token).ConfigureAwait(false);
                     var ok = JsonField.String(result, "type") == "file_complete";
-                    // Transfers finish concurrently, so the counters change only under _gate.
+                    // Transfers finish concurrently, so the counters change, and are read, only
+                    // under _gate.
+                    int doneNow;
+                    ulong transferredNow;
                     lock (_gate)
                     {
                         if (ok) { filesSent++; transferred += entry.Size; }
                         else filesFailed++;
-                        done++;
+                        doneNow = ++done;
+                        transferredNow = transferred;
                     }
-                    progress?.Invoke(new SyncProgress("transfer", plan.Transfers.Count, done, bytesTotal, transferred, entry.Path));
-                    Emit(new TransferActivity(id, TransferPhase.Progress, TransferOrigin.Local, "file", "", "", "", transferred, bytesTotal, done, plan.Transfers.Count, ""));
+                    progress?.Invoke(new SyncProgress("transfer", plan.Transfers.Count, doneNow, bytesTotal, transferredNow, entry.Path));
+                    Emit(new TransferActivity(id, TransferPhase.Progress, TransferOrigin.Local, "file", "", "", "", transferredNow, bytesTotal, doneNow, plan.Transfers.Count, ""));
                 }
                 finally
                 {
@@ -799,7 +803,9 @@ public sealed class RemoteSyncService
         }
         catch (OperationCanceledException)
         {
-            return Finish(CancelAndFail(id, "cancelled", "cancelled by caller"));
+            return ct.IsCancellationRequested
+                ? Finish(CancelAndFail(id, "cancelled", "cancelled by caller"))
+                : Finish(CancelAndFail(id, "timeout", $"no terminal state within {timeoutMs} ms"));
         }
         catch (Exception exception)
         {

@@ -1,4 +1,6 @@
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -22,8 +24,28 @@ public sealed class AppSettings
     // The username whose account owns the agent list.
     [JsonPropertyName("last_username")]
     public string LastUsername { get; set; } = "";
-    [JsonPropertyName("last_password")]
+    // In memory in plain text; settings.json holds it only as ProtectedLastPassword.
+    [JsonIgnore]
     public string LastPassword { get; set; } = "";
+    // The password encrypted for this Windows user (DPAPI), as base64. Elsewhere, and for a value
+    // this user can't decrypt, no password is remembered.
+    [JsonPropertyName("last_password")]
+    public string ProtectedLastPassword
+    {
+        get => OperatingSystem.IsWindows() && LastPassword.Length > 0
+            ? Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(LastPassword), null, DataProtectionScope.CurrentUser))
+            : "";
+        set
+        {
+            try
+            {
+                LastPassword = OperatingSystem.IsWindows() && value.Length > 0
+                    ? Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(value), null, DataProtectionScope.CurrentUser))
+                    : "";
+            }
+            catch { LastPassword = ""; }
+        }
+    }
     [JsonPropertyName("last_nickname")]
     public string LastNickname { get; set; } = "";
     // Last pairing code

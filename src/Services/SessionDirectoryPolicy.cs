@@ -22,7 +22,7 @@ public sealed class SessionDirectoryPolicy
     public string Normalize(string path)
     {
         if (string.IsNullOrWhiteSpace(path) || path == "~" || path == ".") path = home;
-        else if (path.StartsWith("~/")) path = home.TrimEnd('/') + path.Substring(1);
+        else if (path.StartsWith("~/") || (os == "windows" && path.StartsWith("~\\"))) path = home.TrimEnd('/') + path.Substring(1);
         if (os == "windows") path = path.Replace('\\', '/');
         var prefix = os == "windows" && path.StartsWith("//") ? "//" : path.StartsWith('/') ? "/" : "";
         var parts = new List<string>();

@@ -198,6 +198,21 @@ public class EndpointPolicyTests
         Assert.NotEmpty(error);
         Assert.Equal(["peer-2"], EndpointPolicy.TrustedSources);
     }
+
+    [Fact]
+    public void AnUnreadablePolicyFileIsReadAgainAndNotWrittenOver()
+    {
+        var path = TestPolicy.Reset();
+        File.WriteAllText(path, "{ not json");
+        Assert.False(EndpointPolicy.AllowExec);
+        EndpointPolicy.AllowSyncDelete = true;
+        Assert.Throws<IOException>(() => EndpointPolicy.TrustedSources = new HashSet<string> { "peer-1" });
+        Assert.False(EndpointPolicy.TryAddTrustedSource("peer-1", out _));
+        Assert.Equal("{ not json", File.ReadAllText(path));
+
+        File.WriteAllText(path, "{\"AllowExec\":true}");
+        Assert.True(EndpointPolicy.AllowExec);
+    }
 }
 
 public class RemoteExecTargetTests

@@ -195,3 +195,25 @@ public class AdminApiClientTests
         Assert.False(admin.IsLoggedIn);
     }
 }
+
+public class AppSettingsTests
+{
+    [Fact]
+    public void TheRememberedPasswordIsNotWrittenInPlainText()
+    {
+        var config = Directory.CreateTempSubdirectory("relayterm-config-").FullName;
+        var before = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+        try
+        {
+            var settings = AppSettings.Load();
+            settings.LastUsername = "alice";
+            settings.LastPassword = "secret-pw";
+            settings.Save();
+            var text = File.ReadAllText(Path.Combine(config, "RelayTerm", "settings.json"));
+            Assert.Contains("alice", text);
+            Assert.DoesNotContain("secret-pw", text);
+        }
+        finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", before); }
+    }
+}
