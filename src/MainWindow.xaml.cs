@@ -252,7 +252,7 @@ public partial class MainWindow : Window
             }
         }
         commands.Add("clear");
-        commands.Add("echo " + SentinelMarker);
+        commands.Add(SentinelCommand);
         _conn.ExecCommandAsync(ptyId, string.Join(" && ", commands));
         // The timeout starts only after the commands are sent. It is per PTY and is replaced on
         // retry.
@@ -288,7 +288,7 @@ public partial class MainWindow : Window
         if (ctx.RetryCount == 0)
         {
             ctx.RetryCount = 1;
-            _conn.ExecCommandAsync(ptyId, "echo " + SentinelMarker);
+            _conn.ExecCommandAsync(ptyId, SentinelCommand);
             StartSetupTimer(ptyId, ctx);
             return;
         }
@@ -1200,6 +1200,9 @@ public partial class MainWindow : Window
     // ---- Sessions & PTY ----
 
     private const string SentinelMarker = "__RELAYTERM_READY__";
+    // The empty quotes keep the marker out of the terminal's echo of the typed line, so only the
+    // shell's output of the echo holds it.
+    private const string SentinelCommand = "echo __RELAYTERM_''READY__";
     private const double SetupTimeoutSeconds = 3;
 
     // The protocol has no "allocate id" request, so PTY ids are allocated client-side.
@@ -1389,7 +1392,8 @@ public partial class MainWindow : Window
         _conn.AgentOffline += reason => PostConnectionUi(() => OnAgentOffline(reason));
         _conn.AgentOnline += mid => PostConnectionUi(() => OnAgentOnline(mid));
         _conn.Kicked += (reason, by) => PostConnectionUi(() => OnKicked(reason, by));
-        _conn.ControllerListReceived += (list, limit, cur) => PostConnectionUi(() => OnControllerList(list, limit, cur));
+        // The modal dialog is shown after this drain returns, so events keep draining while it is open.
+        _conn.ControllerListReceived += (list, limit, cur) => PostConnectionUi(() => Dispatcher.BeginInvoke(() => OnControllerList(list, limit, cur)));
         _conn.ControllerJoined += (id, nick) => PostConnectionUi(() => OnControllerJoined(id, nick));
         _conn.ControllerLeft += id => PostConnectionUi(() => OnControllerLeft(id));
         _conn.FsResultReceived += result => PostConnectionUi(() => OnFsResult(result));

@@ -621,11 +621,12 @@ public partial class ConnectPanel : Window
         foreach (var ev in EnvVars)
         {
             var key = (ev.Key ?? "").Trim();
-            // Rows with an empty key are skipped; the result is null when no rows remain, not an
-            // empty string.
-            if (key.Length == 0) continue;
+            // Rows with an empty key, or a key that is no shell variable name, are skipped; the
+            // result is null when no rows remain, not an empty string.
+            if (!System.Text.RegularExpressions.Regex.IsMatch(key, "^[A-Za-z_][A-Za-z0-9_]*$")) continue;
             var value = (ev.Value ?? "").Trim();
-            lines.Add($"export {key}=\"{value}\"");
+            // Single quotes pass the value to the shell as typed, with nothing expanded.
+            lines.Add($"export {key}='{value.Replace("'", "'\\''")}'");
         }
         return lines.Count > 0 ? string.Join("\n", lines) : null;
     }

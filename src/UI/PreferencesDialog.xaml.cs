@@ -136,7 +136,8 @@ namespace RelayTerm.UI
             SetStatus(EndpointPolicy.AnyOverridden ? "✓ 已写入磁盘，但部分策略仍被环境变量覆盖，未生效" : "✓ 已保存，请重新登录", isError: false);
 
             // The delay gives the user about half a second to read the status before the dialog
-            // closes. The timer stops itself so it fires only once.
+            // closes. The timer stops itself so it fires only once, and does nothing once the
+            // window has closed (a second Save, or the user closed it).
             var timer = new DispatcherTimer
             {
                 Interval = TimeSpan.FromSeconds(0.5)
@@ -144,6 +145,7 @@ namespace RelayTerm.UI
             timer.Tick += (_, _) =>
             {
                 timer.Stop();
+                if (!IsVisible) return;
                 DialogResult = true;
                 Close();
             };
