@@ -322,6 +322,8 @@ public static class EndpointPolicy
     /// complete, in which case the on-disk value is unchanged (temp file + move-over survives a
     /// crash mid-write).</summary>
     private static bool Persist(Stored policy, out string error) {
+        // A file that exists but could not be read (nothing cached) is not written over.
+        if (_stored is null) { error = "策略文件无法读取。"; return false; }
         string? tmp = null;
         try {
             var path = FilePath;
@@ -374,7 +376,6 @@ public static class EndpointPolicy
                 return false;
             }
             if (string.IsNullOrWhiteSpace(source)) { error = "来源 ID 为空。"; return false; }
-            if (!ReferenceEquals(Load(), _stored)) { error = "策略文件无法读取。"; return false; }
             // Mutate a copy: in-memory state must not end up with the value until persist
             // succeeds. Refresh the cache separately after a durable write.
             var snapshot = JsonSerializer.Deserialize<Stored>(JsonSerializer.Serialize(Load()))!;
@@ -427,7 +428,6 @@ public static class EndpointPolicy
         get { lock (Gate) return new HashSet<string>((IEnumerable<string>?)_runtimeTrustedSources ?? Load().TrustedSources, StringComparer.Ordinal); }
         set {
             lock (Gate) {
-                if (!ReferenceEquals(Load(), _stored)) throw new IOException("策略文件无法读取。");
                 // Copy-mutate-persist: in-memory reads must not see the new set until it is
                 // actually on disk.
                 var snapshot = JsonSerializer.Deserialize<Stored>(JsonSerializer.Serialize(Load()))!;
