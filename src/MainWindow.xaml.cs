@@ -1183,7 +1183,7 @@ public partial class MainWindow : Window
         LatencyText.Text = measurements.Text;
         var queue = _conn.SendQueue;
         LatencyText.ToolTip = measurements.Explanation + "\n"
-                              + $"发送排队 {queue.Item2}B / {queue.Item1}帧，队首 {queue.Item3:F1}ms；Dispatcher {Sample(_dispatcherMilliseconds)}\n"
+                              + $"发送排队 {queue.Bytes}B / {queue.Frames}帧，队首 {queue.AgeMs:F1}ms；Dispatcher {Sample(_dispatcherMilliseconds)}\n"
                               + $"终端待消费 {_output.PendingBytes}B；最近一批消费确认 {Sample(_output.LastConsumptionMilliseconds)}（含桥接/Dispatcher，不代表像素呈现）";
         // Red means a timeout or any sample at or above 300 ms. Orange means stale samples or
         // 100–299 ms. Green means all fresh and under 100 ms. For example, a maximum of 150 ms

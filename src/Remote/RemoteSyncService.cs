@@ -685,9 +685,9 @@ public sealed class RemoteSyncService
             // sync_start is sent before the local walk, so both sides scan their trees at the same
             // time.
             _transport.SendControl(start);
-            SyncManifest local_;
+            SyncManifest localManifest;
             // The walk honours the same exclude patterns the target received.
-            try { local_ = DirectoryWalker.Walk(localRoot, compiled, checksum, linked.Token); }
+            try { localManifest = DirectoryWalker.Walk(localRoot, compiled, checksum, linked.Token); }
             catch (SyncFailure failure)
             {
                 return Finish(CancelAndFail(id, failure.Code, failure.Detail));
@@ -705,8 +705,8 @@ public sealed class RemoteSyncService
                 FinishLocal(id, error);
                 return Finish(error);
             }
-            var source = direction == "push" ? local_.Entries : remote;
-            var target = direction == "push" ? remote : local_.Entries;
+            var source = direction == "push" ? localManifest.Entries : remote;
+            var target = direction == "push" ? remote : localManifest.Entries;
             var plan = SyncCompare.Build(source, target, checksum, delete);
             // Files on the source that need no transfer and are no type
             // conflict count as skipped.
