@@ -19,7 +19,7 @@ public partial class MainWindow : Window
     /// A new policy is built on each access, so it always reflects the current agent home
     /// directory, OS and controller id. It should not be cached across connections.
     /// </summary>
-    private RelayTerm.Services.SessionDirectoryPolicy DirectoryPolicy =>
+    private SessionDirectoryPolicy DirectoryPolicy =>
         new(_conn.AgentHomeDir, _conn.AgentOs, ClientIdentity.Id, _conn.ControllerId);
 
     /// <summary>
@@ -1477,7 +1477,7 @@ public partial class MainWindow : Window
     private void UpdateHostEmptyState()
         => HostListEmpty.Visibility = _hosts.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
 
-    private void OnHostSelected(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private void OnHostSelected(object sender, SelectionChangedEventArgs e)
     {
         if (HostList.SelectedItem is not HostInfo h) return;
         _currentHost = h;
@@ -1833,7 +1833,7 @@ public partial class MainWindow : Window
     }
     private void StartTransferIndicator()
     {
-        var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
+        var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
         timer.Tick += (_, _) =>
         {
             var n = _conn.Transfers.ActiveCount;

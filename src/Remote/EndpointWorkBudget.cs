@@ -31,7 +31,7 @@ internal sealed class EndpointWorkBudget
         }
         if (!admitted)
             throw new IOException("endpoint receive work exceeded 4096 frames / 16 MiB");
-        return new EndpointWorkBudget.Reservation(this, bytes);
+        return new Reservation(this, bytes);
     }
 
     internal sealed class Reservation : IDisposable

@@ -89,7 +89,7 @@ public sealed class OpenSource : IDisposable
 
             // One pass pins sha256 before the offer; the stream is then rewound for sending.
             string digest;
-            using (var hasher = System.Security.Cryptography.IncrementalHash.CreateHash(System.Security.Cryptography.HashAlgorithmName.SHA256))
+            using (var hasher = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
             {
                 var buffer = new byte[1 << 20];
                 int read;
@@ -121,7 +121,7 @@ public sealed class OpenSource : IDisposable
 
     private static string NormalizeOrFail(string raw)
     {
-        try { return RelayTerm.Remote.SafePath.Normalize(raw); }
+        try { return SafePath.Normalize(raw); }
         catch (RemoteProtocolException ex) { throw new FileFailure("invalid_request", ex.Message); }
     }
 }

@@ -154,7 +154,7 @@ public partial class ConnectPanel : Window
 
     // MARK: - Pairing
 
-    private void OnCodeChanged(object sender, System.Windows.Controls.TextChangedEventArgs e) => UpdatePairButton();
+    private void OnCodeChanged(object sender, TextChangedEventArgs e) => UpdatePairButton();
 
     private void UpdatePairButton()
     {
@@ -359,12 +359,12 @@ public partial class ConnectPanel : Window
         RequestDirectoryNode(root);
         // Containers for the new root do not exist until layout runs, so expansion is deferred to
         // the dispatcher after UpdateLayout.
-        Dispatcher.BeginInvoke((System.Action)(() =>
+        Dispatcher.BeginInvoke(() =>
         {
             DirectoryTree.UpdateLayout();
             if (DirectoryTree.ItemContainerGenerator.ContainerFromItem(root) is TreeViewItem item)
                 item.IsExpanded = true;
-        }));
+        });
     }
 
     private void RequestDirectoryNode(DirNode node)

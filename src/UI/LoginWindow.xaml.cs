@@ -23,7 +23,7 @@ namespace RelayTerm.UI
             // relay.local with port 9000 is shown as "relay.local:9000".
             ServerInput.ItemsSource = ServerCatalog.Entries;
             var found = _settings.AdminPort == 8080
-                ? System.Linq.Enumerable.FirstOrDefault(ServerCatalog.Entries, e => e.Host == _settings.ServerHost)
+                ? ServerCatalog.Entries.FirstOrDefault(e => e.Host == _settings.ServerHost)
                 : null;
             if (found != null)
             {
