@@ -284,9 +284,8 @@ public sealed class RemoteFileService
                 // Validate + size-check before consent, so an unreadable /
                 // oversized source never even reaches the approval dialog.
                 path = SafePath.Normalize(path);
-                // A pull source must lie under a configured root. The null second argument is
-                // passed as shown.
-                if (SafePath.ContainingRoot(path, null) is null)
+                // A pull source must lie under a configured root.
+                if (SafePath.ContainingRoot(path) is null)
                     throw new FileFailure("path_outside_root", "");
                 LocalFile.RejectReparsePointsAlongPath(path);
                 if (!File.Exists(path))

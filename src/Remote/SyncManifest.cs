@@ -65,7 +65,7 @@ public sealed record SyncEntry(
         if (path.IndexOf('\0') >= 0) throw new SyncFailure("invalid_request", "relative path contains NUL");
         if (path[0] == '/' || path.Contains('\\'))
             throw new SyncFailure("invalid_request", $"'{path}' is not a relative '/'-separated path");
-        if (System.Text.Encoding.UTF8.GetByteCount(path) > 4096)
+        if (System.Text.Encoding.UTF8.GetByteCount(path) > SafePath.MaxPathBytes)
             throw new SyncFailure("invalid_request", "relative path exceeds 4096 bytes");
         foreach (var segment in path.Split('/'))
         {
@@ -266,7 +266,7 @@ public static class DirectoryWalker
             }
             if (exclude.IsExcluded(relative, isDir)) continue;
             if (entries.Count >= 200000)
-                throw new SyncFailure("too_many_entries", $"more than {200000} entries");
+                throw new SyncFailure("too_many_entries", "more than 200000 entries");
 
             if (isDir)
             {

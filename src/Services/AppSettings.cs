@@ -16,7 +16,7 @@ public sealed class AppSettings
     public string? PendingLoginPassword { get; set; }
 
     [JsonPropertyName("server_host")]
-    public string ServerHost { get; set; } = "203.0.113.10";
+    public string ServerHost { get; set; } = ServerCatalog.DefaultHost;
     [JsonPropertyName("admin_port")]
     public int AdminPort { get; set; } = 8080;
     [JsonPropertyName("quic_port")]
